@@ -415,7 +415,7 @@ namespace Update7355
 		/// <summary>
 		/// Runs three checks in order: the driver DLL is present, the driver can start, and the
 		/// device answers "*IDN?" with a reply naming instName. Pressing Cancel on any of the
-		/// dialogs calls Application.Exit.
+		/// dialogs calls Application.Exit and skips the checks after it.
 		/// </summary>
 		public static void Check_Instrument(string lang,string instName)
 		{
@@ -433,6 +433,7 @@ namespace Update7355
 			if (ret == DialogResult.Cancel)
 			{
 				Application.Exit();
+				return;
 			}
 
 			//ドライバを初期化
@@ -448,6 +449,7 @@ namespace Update7355
 			if (ret == DialogResult.Cancel)
 			{
 				Application.Exit();
+				return;
 			}
 
 			if (MyUsb.USBopen(false, ref hUSB, lang))

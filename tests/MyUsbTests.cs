@@ -15,8 +15,9 @@ namespace tests
     {
         const string IDN = "Maker,MODEL1,0001,1.00";
 
-        // テスト中に出たメッセージボックス "キャプション|テキスト"。タイマーが OK で閉じる
+        // テスト中に出たメッセージボックス "キャプション|テキスト"。タイマーが answer で閉じる
         List<string> boxes = new List<string>();
+        DialogResult answer = DialogResult.OK;
         Timer timer = new Timer();
 
         public MyUsbTests()
@@ -31,7 +32,7 @@ namespace tests
                     if (text != null && f.Visible && f.DialogResult == DialogResult.None)
                     {
                         boxes.Add(f.Text + "|" + text.GetValue(f));
-                        f.DialogResult = DialogResult.OK;
+                        f.DialogResult = answer;
                     }
                 }
             };
@@ -97,6 +98,14 @@ namespace tests
             MyUsb.Check_Instrument("en", "MODEL2");
             Assert.Equal(3, boxes.Count);
             Assert.Equal("接続機器の確認|接続された機器はMODEL2ではありません。確認してください。", boxes[2]);
+
+            // Cancel で終了を求めたら、機器をオープンせずに戻る
+            uint h = MyUsb.hUSB;
+            answer = DialogResult.Cancel;
+            MyUsb.Check_Instrument("en", "MODEL1");
+            Assert.Equal(h, MyUsb.hUSB);
+            Assert.Equal(4, boxes.Count);
+            Application.DoEvents(); // Application.Exit の終了要求をここで処理し、次のテストに残さない
         }
 
         [Fact]
