@@ -284,10 +284,10 @@ namespace Update7355
             }
         }
         // ダウンロード状況取得
-        public static bool sendRequest(short x, ref byte rdata)
+        public static bool sendRequest(short req, ref byte rdata)
         {
-            byte[] xmy = new byte[8]; // 送信データ
-            byte[] ymybinStr = new byte[64]; // 受信データ
+            byte[] setupPacket = new byte[8]; // 送信データ
+            byte[] recvData = new byte[64]; // 受信データ
  			bool status;
 			byte bRequestType = 0x00;
 			byte bRequest = 0x00;
@@ -296,14 +296,14 @@ namespace Update7355
 			uint wLength = 0;
 			int n = 0;
 
-			// rdata stays 99 when x is not a known request or the transfer fails, so callers must
+			// rdata stays 99 when req is not a known request or the transfer fails, so callers must
 			// check the return value before using rdata.
 			rdata = 99;
 			n = 0;
 			status = false;
 
-            // Any other value of x leaves status false, so nothing is sent and false is returned.
-            switch (x)
+            // Any other value of req leaves status false, so nothing is sent and false is returned.
+            switch (req)
             {
 				case REQ_START_DOWNLOAD:
                     // 0xC1 is a device-to-host, vendor-type request aimed at an interface:
@@ -329,30 +329,30 @@ namespace Update7355
 
 			if (status == true)
 			{
-				xmy[0] = bRequestType;
-				xmy[1] = bRequest;
+				setupPacket[0] = bRequestType;
+				setupPacket[1] = bRequest;
 
 				// The eight bytes form a USB setup packet, with each 16-bit field stored low byte
-				// first. For example, wValue 0x1234 gives xmy[2]=0x34 and xmy[3]=0x12, and wLength
-				// 1 gives xmy[6]=0x01 and xmy[7]=0x00.
-				xmy[2] = (byte)(wValue % 0x100);
-				xmy[3] = (byte)(wValue / 0x100);
-				xmy[4] = (byte)(wIndex % 0x100);
-				xmy[5] = (byte)(wIndex / 0x100);
-				xmy[6] = (byte)(wLength % 0x100);
-				xmy[7] = (byte)(wLength / 0x100);
+				// first. For example, wValue 0x1234 gives setupPacket[2]=0x34 and setupPacket[3]=0x12,
+				// and wLength 1 gives setupPacket[6]=0x01 and setupPacket[7]=0x00.
+				setupPacket[2] = (byte)(wValue % 0x100);
+				setupPacket[3] = (byte)(wValue / 0x100);
+				setupPacket[4] = (byte)(wIndex % 0x100);
+				setupPacket[5] = (byte)(wIndex / 0x100);
+				setupPacket[6] = (byte)(wLength % 0x100);
+				setupPacket[7] = (byte)(wLength / 0x100);
 
 				// デバイスリクエスト送受信
-				n = ausbdll.ausb.cntwrt(ref hUSB, ref xmy, ref wLength, ref ymybinStr);
+				n = ausbdll.ausb.cntwrt(ref hUSB, ref setupPacket, ref wLength, ref recvData);
 				if (n == AUSB_OK)
 				{
 					//状態取得なので最初の状態バイトを取得
-					rdata = ymybinStr[0];
+					rdata = recvData[0];
 
 				}
 				else
 				{
-					DispBinaryString(ref ymybinStr, wLength);
+					DispBinaryString(ref recvData, wLength);
 					status = false;
 				}
 
