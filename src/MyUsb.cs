@@ -455,7 +455,7 @@ namespace Update7355
 			if (MyUsb.USBopen(false, ref hUSB, lang))
 			{
 				er = MyUsb.USBsend("*IDN?", lang);
-				if (er == 0)
+				if (er == AUSB_OK)
 				{
 					// Reads at most 256 bytes into buff; size receives the count.
 					ausbdll.ausb.read(hUSB, ref buff, ref size, 256);
